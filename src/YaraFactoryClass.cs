@@ -49,7 +49,9 @@ namespace YaraFactoryClass
             bool Status = false;
             try
             {
-                Rules = Compiler.GetRules();
+                var NewRules = Compiler.GetRules();
+                Rules?.Dispose();
+                Rules = NewRules;
                 Status = true;
             }
             catch (Exception E)
